@@ -94,25 +94,24 @@ namespace Valmebex.Communications.USB
         }
 
         /// <summary>
-        /// Safe to call repeatedly: the scan thread is created once and only started when not
-        /// already running, and every known device is started again.
+        /// Safe to call repeatedly: a scan thread is created and started when none is running,
+        /// and every known device is started again.
         /// </summary>
         public void Start()
         {
-            if(m_ObservationThread == null)
+            m_StopScan = false;
+            if(m_ObservationThread == null || !m_ObservationThread.IsAlive)
             {
                 m_ObservationThread = new Thread(DeviceDetectionLoop);
             }
 
-            // A Thread object cannot be restarted once it has finished, so calling Start after
-            // Stop has let the loop exit will throw here.
             if(!m_ObservationThread.IsAlive)
             {
                 m_ObservationThread.Name = @"USB Device Observation Thread: " + DeviceGuid.ToString();                
                 m_ObservationThread.Start();
             }
 
-            foreach (var device in m_ConnectedDevices.Values)
+            foreach (var device in m_ConnectedDevices.Values.ToArray())
             {
                 device.Start();
             }
@@ -138,10 +137,6 @@ namespace Valmebex.Communications.USB
 
         private void DeviceDetectionLoop()
         {
-            // Cleared on thread entry, so a Stop that comes before the thread begins running is
-            // discarded.
-            m_StopScan = false;
-
             while (!m_StopScan)
             {
                 var detectedDevicePaths = WinUSB.GetConnectedDevicePaths(DeviceGuid);
