@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -32,7 +33,7 @@ namespace Valmebex.Communications.USB
         private static readonly object padlock = new object();        
 
         private Thread m_ObservationThread;
-        private Dictionary<string, USBDevice> m_ConnectedDevices = new Dictionary<string, USBDevice>();
+        private ConcurrentDictionary<string, USBDevice> m_ConnectedDevices = new ConcurrentDictionary<string, USBDevice>();
         private bool m_StopScan;
         private bool m_DetectedDevicesAreNew;
 
@@ -73,8 +74,7 @@ namespace Valmebex.Communications.USB
             // as empty, so a null ID and an empty ID share one observer.
             string hash = deviceGuid.ToString() + (productID == null ? string.Empty : productID) + (vendorID == null ? string.Empty : vendorID);
                 
-            // The lock only guards the shared observer table; the observer's own device list is
-            // not locked.
+            // The lock only guards the shared observer table.
             lock (padlock)
             {
                 if (m_ActiveObservers.ContainsKey(hash))
@@ -95,10 +95,15 @@ namespace Valmebex.Communications.USB
 
         /// <summary>
         /// Safe to call repeatedly: a scan thread is created and started when none is running,
-        /// and every known device is started again.
+        /// and every known device is started again; after a Stop it first waits for the stopped
+        /// thread to end.
         /// </summary>
         public void Start()
         {
+            if (m_StopScan && m_ObservationThread != null)
+            {
+                m_ObservationThread.Join();
+            }
             m_StopScan = false;
             if(m_ObservationThread == null || !m_ObservationThread.IsAlive)
             {
@@ -151,7 +156,7 @@ namespace Valmebex.Communications.USB
 
                         if (newDevice != null)
                         {
-                            m_ConnectedDevices.Add(devicePath, new USBDevice(newDevice));
+                            m_ConnectedDevices.TryAdd(devicePath, new USBDevice(newDevice));
                             m_ConnectedDevices[devicePath].Disconnected += USBDevice_Disconnected;
                             // The flag is false throughout the first pass, so devices already
                             // attached at start are reported as not new; later passes report them
@@ -195,7 +200,7 @@ namespace Valmebex.Communications.USB
                 this.ConnectionChanged(this, new DeviceConnectionChangedEventArgs(disconnectedDevice, ConnectionAction.Disconnected));
             }
             disconnectedDevice.Stop();            
-            m_ConnectedDevices.Remove(disconnectedDevice.WinUSBDevice.Path);
+            m_ConnectedDevices.TryRemove(disconnectedDevice.WinUSBDevice.Path, out _);
         }        
     }
 }
