@@ -72,22 +72,22 @@ namespace Valmebex.Communications.USB
         {
             // The key is the GUID text followed by the product and vendor IDs, with null treated
             // as empty, so a null ID and an empty ID share one observer.
-            string hash = deviceGuid.ToString() + (productID == null ? string.Empty : productID) + (vendorID == null ? string.Empty : vendorID);
+            string key = deviceGuid.ToString() + (productID == null ? string.Empty : productID) + (vendorID == null ? string.Empty : vendorID);
                 
             // The lock only guards the shared observer table.
             lock (padlock)
             {
-                if (m_ActiveObservers.ContainsKey(hash))
+                if (m_ActiveObservers.ContainsKey(key))
                 {
                     // A cached observer is restarted on every lookup, while a new one is returned
                     // unstarted and needs an explicit Start call.
-                    m_ActiveObservers[hash].Start();
-                    return m_ActiveObservers[hash];
+                    m_ActiveObservers[key].Start();
+                    return m_ActiveObservers[key];
                 }
                 else
                 {
                     USBDeviceObserver newObserver = new USBDeviceObserver(deviceGuid, vendorID, productID);
-                    m_ActiveObservers.Add(hash, newObserver);
+                    m_ActiveObservers.Add(key, newObserver);
                     return newObserver;
                 }
             }
