@@ -44,8 +44,7 @@ namespace Valmebex.Communications.USB
         {
             get 
             {
-                USBDevice[] connectedDevices = m_ConnectedDevices.Values.ToArray();
-                return connectedDevices;
+                return m_ConnectedDevices.Values.ToArray();
             }
         }
 
@@ -132,8 +131,7 @@ namespace Valmebex.Communications.USB
 
             if(stopDevices == true)
             {
-                var connectedDevices = m_ConnectedDevices.Values.ToArray();
-                foreach (var device in connectedDevices)
+                foreach (var device in m_ConnectedDevices.Values.ToArray())
                 {
                     device.Stop();
                 }
